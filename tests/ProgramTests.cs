@@ -32,10 +32,15 @@ namespace deserialization_challenge1.Tests
         }
     }
 
-    public class ProgramTests
+    public class ProgramTests : IDisposable
     {
         static readonly Assembly Program = typeof(DeserializationDataClass).Assembly;
         readonly string dir = Directory.CreateTempSubdirectory().FullName;
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
 
         static string Run(params string[] args)
         {
