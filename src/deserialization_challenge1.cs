@@ -106,9 +106,15 @@ namespace deserialization_challenge1
             // Deserialize the object from the byte array
             BinaryFormatter formatter = new BinaryFormatter();
             formatter.Binder = new DataClassBinder();
-            // The binder has already refused every type other than DeserializationDataClass, which
-            // is what this cast expects.
-            DeserializationDataClass dataClass = (DeserializationDataClass)formatter.Deserialize(rawData);
+            // The binder refuses every type other than DeserializationDataClass, but a root that is a
+            // plain string or number needs no binding and fails the cast instead.
+            DeserializationDataClass dataClass;
+            try {
+                dataClass = (DeserializationDataClass)formatter.Deserialize(rawData);
+            } catch (Exception e) {
+                Console.WriteLine("[-] Failed to deserialize {0}: {1}", filePath, e.Message);
+                return;
+            }
 
             // Print the data from the object
             Console.WriteLine("[+]     String: {0}", dataClass.DataString);

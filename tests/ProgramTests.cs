@@ -105,9 +105,22 @@ namespace deserialization_challenge1.Tests
             if (letIn) {
                 Assert.Contains("[+]     Int: 7", Run("-d", file));
             } else {
-                Exception thrown = Assert.Throws<TargetInvocationException>(() => Run("-d", file));
-                Assert.IsType<SerializationException>(thrown.InnerException);
+                Assert.Contains("[-] Failed to deserialize " + file + ": Unexpected type", Run("-d", file));
             }
+        }
+
+        [Theory]
+        [InlineData(null)]
+        [InlineData("hello")]
+        public void UnreadableInputFileIsReported(string root)
+        {
+            string file = Path.Combine(dir, "in.bin");
+            using (FileStream stream = File.Create(file)) {
+                if (root != null) {
+                    new BinaryFormatter().Serialize(stream, root);
+                }
+            }
+            Assert.Contains("[-] Failed to deserialize " + file, Run("-d", file));
         }
     }
 }
